@@ -31,6 +31,6 @@ public static class SafeFiles
  /// The appended separator makes C:\a and C:\ab not overlap, while nesting in either direction
  /// counts as overlap.
  /// </summary>
- public static bool Overlap(string a,string b){var x=Path.GetFullPath(a).TrimEnd('\\','/')+"\\";var y=Path.GetFullPath(b).TrimEnd('\\','/')+"\\";return x.StartsWith(y,StringComparison.OrdinalIgnoreCase)||y.StartsWith(x,StringComparison.OrdinalIgnoreCase);}
+ public static bool Overlap(string a,string b){var x=Path.GetFullPath(a).TrimEnd('\\','/')+Path.DirectorySeparatorChar;var y=Path.GetFullPath(b).TrimEnd('\\','/')+Path.DirectorySeparatorChar;return x.StartsWith(y,StringComparison.OrdinalIgnoreCase)||y.StartsWith(x,StringComparison.OrdinalIgnoreCase);}
  public static void ValidateProfile(Profile p){foreach(var path in new[]{p.Install,p.Data,p.Backup}){if(!Path.IsPathFullyQualified(path))throw new InvalidDataException("절대 경로를 선택하세요.");NoLinks(path);if(Path.GetFullPath(path).TrimEnd('\\')==Path.GetPathRoot(path)?.TrimEnd('\\'))throw new InvalidDataException("드라이브 루트는 사용할 수 없습니다.");}if(Overlap(p.Install,p.Data)||Overlap(p.Backup,p.Data)||Overlap(p.Backup,p.Install))throw new InvalidDataException("설치·데이터·백업 경로를 분리하세요.");}
 }
