@@ -29,7 +29,7 @@ public static class Program
             while (await timer.WaitForNextTickAsync())
             {
                 try { await runtime.TickAsync(); }
-                catch (Exception ex) { Console.WriteLine(ex.Message); }
+                catch (Exception ex) { Console.WriteLine("오류: " + ex.Message); }
             }
         });
         Console.WriteLine(Commands);
