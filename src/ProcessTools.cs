@@ -24,8 +24,9 @@ public static class ProcessTools
         };
         foreach (var argument in arguments) psi.ArgumentList.Add(argument);
         using var process = new Process { StartInfo = psi };
-        process.OutputDataReceived += (_, e) => { if (e.Data != null) output(e.Data); };
-        process.ErrorDataReceived += (_, e) => { if (e.Data != null) output(e.Data); };
+        DataReceivedEventHandler forward = (_, e) => { if (e.Data != null) output(e.Data); };
+        process.OutputDataReceived += forward;
+        process.ErrorDataReceived += forward;
         process.Start();
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
