@@ -19,7 +19,7 @@ public sealed class BackupService
                 var m = JsonSerializer.Deserialize<BackupManifest>(r.ReadToEnd(), Store.Json);
                 if (m != null) items.Add(new BackupInfo(f, m, new FileInfo(f).Length));
             }
-            catch (Exception ex) when (ex is IOException or JsonException or NullReferenceException) { }
+            catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or JsonException or NullReferenceException) { }
         // Newest first, by the manifest's creation time rather than the file time.
         return items.OrderByDescending(x => x.Manifest.Created).ToArray();
     }

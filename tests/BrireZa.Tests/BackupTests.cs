@@ -22,6 +22,7 @@ public class BackupTests
         var (profile, world) = NewWorld(temp);
         var backups = new BackupService();
         var created = await backups.CreateAsync(profile, "수동", false);
+        File.WriteAllBytes(Path.Combine(profile.Backup, "truncated.zip"), File.ReadAllBytes(created.Path)[..100]);
         var listed = Assert.Single(backups.List(profile));
         Assert.Equal((created.Path, "수동"), (listed.Path, listed.Manifest.Kind));
 
