@@ -87,23 +87,45 @@ public class ServerTests
         Assert.Single(runtime.Logs, x => x.Text.StartsWith("서버 설치 시도"));
     }
 
-    [Fact]
-    public async Task StartReachesReadyCountsNoPlayersAndStopsSafely()
+    [Theory]
+    [InlineData("127.0.0.1")]
+    [InlineData("10.99.77.2")]
+    public async Task StartReachesReadyCountsNoPlayersAndStopsSafely(string ip)
     {
         using var temp = new TempFolder();
         await using var runtime = new Runtime(temp.Root, helper: Program);
         Directory.CreateDirectory(runtime.Profile.Install);
-        File.Copy(Path.Combine(Stubs, "enshrouded_server.exe"), Path.Combine(runtime.Profile.Install, "enshrouded_server.exe"));
-        int port;
-        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
-        await runtime.SaveAsync(new JsonObject { ["queryPort"] = port, ["ip"] = "127.0.0.1" });
+        var server = Path.Combine(runtime.Profile.Install, "enshrouded_server.exe");
+        File.Copy(Path.Combine(Stubs, "enshrouded_server.exe"), server);
+        var elsewhere = ip != "127.0.0.1";
+        if (elsewhere)
+        {
+            // A server at an address that is not this machine's: the stand-in runs in a network
+            // namespace of the test's own, reached through a veth pair.
+            Assert.Equal(0, await ProcessTools.RunAsync("sh", ["-c", "ip netns del brireza-query 2>/dev/null; set -e; ip netns add brireza-query; " +
+                "ip link add brireza-q0 type veth peer name brireza-q1 netns brireza-query; ip addr add 10.99.77.1/30 dev brireza-q0; ip link set brireza-q0 up; " +
+                "ip -n brireza-query addr add 10.99.77.2/30 dev brireza-q1; ip -n brireza-query link set brireza-q1 up"], temp.Root, _ => { }, default));
+            File.Move(server, server + ".py");
+            File.WriteAllText(server, $"#!/bin/sh\nexec ip netns exec brireza-query {server}.py\n");
+            File.SetUnixFileMode(server, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        }
+        try
+        {
+            int port;
+            using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+            await runtime.SaveAsync(new JsonObject { ["queryPort"] = port, ["ip"] = ip });
 
-        await runtime.StartAsync();
-        await UntilAsync(() => runtime.Ready && runtime.ConnectedPlayers == 0);
-        await runtime.StopAsync();
-        Assert.False(runtime.Running);
-        Assert.Equal("서버 종료 확인", runtime.Logs[^1].Text);
-        var log = Directory.GetFiles(runtime.Config.Resolve(runtime.Config.Load(), "logDirectory", "./logs"), "*.log").Single();
-        Assert.EndsWith("shutdown complete\n", File.ReadAllText(log));
+            await runtime.StartAsync();
+            await UntilAsync(() => runtime.Ready && runtime.ConnectedPlayers == 0);
+            await runtime.StopAsync();
+            Assert.False(runtime.Running);
+            Assert.Equal("서버 종료 확인", runtime.Logs[^1].Text);
+            var log = Directory.GetFiles(runtime.Config.Resolve(runtime.Config.Load(), "logDirectory", "./logs"), "*.log").Single();
+            Assert.EndsWith("shutdown complete\n", File.ReadAllText(log));
+        }
+        finally
+        {
+            if (elsewhere) await ProcessTools.RunAsync("ip", ["netns", "del", "brireza-query"], temp.Root, _ => { }, default);
+        }
     }
 }
