@@ -105,9 +105,7 @@ public class ServerTests
             Assert.Equal(0, await ProcessTools.RunAsync("sh", ["-c", "ip netns del brireza-query 2>/dev/null; set -e; ip netns add brireza-query; " +
                 "ip link add brireza-q0 type veth peer name brireza-q1 netns brireza-query; ip addr add 10.99.77.1/30 dev brireza-q0; ip link set brireza-q0 up; " +
                 "ip -n brireza-query addr add 10.99.77.2/30 dev brireza-q1; ip -n brireza-query link set brireza-q1 up"], temp.Root, _ => { }, default));
-            File.Move(server, server + ".py");
-            File.WriteAllText(server, $"#!/bin/sh\nexec ip netns exec brireza-query {server}.py\n");
-            File.SetUnixFileMode(server, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            File.WriteAllText(server, $"#!/bin/sh\nexec ip netns exec brireza-query {Path.Combine(Stubs, "enshrouded_server.exe")}\n");
         }
         try
         {
