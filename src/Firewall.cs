@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
-using System.IO;
 namespace BrireZa.Core;
 public static class Firewall
 {
