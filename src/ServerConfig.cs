@@ -7,11 +7,11 @@ namespace BrireZa.Core;
 /// Holds the profile whose Install folder locates the config file and whose Data folder roots the
 /// default save and log directories.
 /// </summary>
-public sealed class ServerConfig{private Profile pr;public ServerConfig(Profile profile){pr=profile;}
- public string FilePath=>Path.Combine(pr.Install,"enshrouded_server.json");
+public sealed class ServerConfig{private Profile profile;public ServerConfig(Profile profile){this.profile=profile;}
+ public string FilePath=>Path.Combine(profile.Install,"enshrouded_server.json");
  public JsonObject Load(){if(!File.Exists(FilePath))return Defaults();return JsonNode.Parse(File.ReadAllText(FilePath)) as JsonObject ?? throw new InvalidDataException("서버 JSON 형식을 확인하세요.");}
  public JsonObject Defaults(){return new JsonObject{
-  ["name"]="BrireZa",["saveDirectory"]=Path.Combine(pr.Data,"savegame"),["logDirectory"]=Path.Combine(pr.Data,"logs"),
+  ["name"]="BrireZa",["saveDirectory"]=Path.Combine(profile.Data,"savegame"),["logDirectory"]=Path.Combine(profile.Data,"logs"),
   ["ip"]="0.0.0.0",["queryPort"]=15637,["slotCount"]=16,["voiceChatMode"]="Proximity",["enableVoiceChat"]=false,["enableTextChat"]=true,
   ["gameSettingsPreset"]="Default",
   ["userGroups"]=new JsonArray(Group("Admin",true),Group("Friend",false)),
@@ -27,7 +27,7 @@ public sealed class ServerConfig{private Profile pr;public ServerConfig(Profile 
  /// <summary>
  /// Relative paths resolve against the install folder, so "savegame" becomes Install\savegame.
  /// </summary>
- public string Resolve(JsonObject doc,string key,string fallback){var value=doc[key]?.GetValue<string>() ?? fallback;return Path.GetFullPath(Path.IsPathRooted(value)?value:Path.Combine(pr.Install,value));}
+ public string Resolve(JsonObject doc,string key,string fallback){var value=doc[key]?.GetValue<string>() ?? fallback;return Path.GetFullPath(Path.IsPathRooted(value)?value:Path.Combine(profile.Install,value));}
  /// <summary>
  /// Refuses to write while the server runs. Nested gameSettings overrides merge key by key into
  /// existing settings, while every other key is replaced whole. Choosing the Default preset then
