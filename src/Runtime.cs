@@ -55,8 +55,8 @@ public sealed class Runtime : IAsyncDisposable
     {
         RequirePro();
         RequireStopped();
-        var b = await Task.Run(() => Backups.CreateAsync(Profile, kind, false, ct), ct);
-        Log("INFO", (kind == "예약" ? "예약 백업 완료 · " : "백업 완료 · ") + Path.GetFileName(b.Path));
+        var backup = await Task.Run(() => Backups.CreateAsync(Profile, kind, false, ct), ct);
+        Log("INFO", (kind == "예약" ? "예약 백업 완료 · " : "백업 완료 · ") + Path.GetFileName(backup.Path));
         _ = NotifyAsync("월드 백업 완료");
     }
 
@@ -332,14 +332,13 @@ public sealed class Runtime : IAsyncDisposable
         Changed?.Invoke();
         try
         {
-            var helper = stopHelper;
-            if (!File.Exists(helper)) throw new IOException("종료 도구를 찾을 수 없습니다.");
+            if (!File.Exists(stopHelper)) throw new IOException("종료 도구를 찾을 수 없습니다.");
             using (var helperTimeout = CancellationTokenSource.CreateLinkedTokenSource(ct))
             {
                 helperTimeout.CancelAfter(TimeSpan.FromSeconds(10));
                 // The helper receives both the PID and the process start time in UTC ticks, so a
                 // PID reused by another process after exit does not match.
-                if (await ProcessTools.RunAsync(helper,
+                if (await ProcessTools.RunAsync(stopHelper,
                     ["--signal-stop", p.Id.ToString(), p.StartTime.ToUniversalTime().Ticks.ToString()],
                     AppContext.BaseDirectory, _ => { }, helperTimeout.Token) != 0)
                     throw new IOException("종료 신호를 보내지 못했습니다.");
@@ -426,7 +425,7 @@ public sealed class Runtime : IAsyncDisposable
                     await using (var input = await response.Content.ReadAsStreamAsync(ct))
                         await input.CopyToAsync(output, ct);
                 }
-                using var archive = System.IO.Compression.ZipFile.OpenRead(zip);
+                using var archive = ZipFile.OpenRead(zip);
                 foreach (var entry in archive.Entries)
                 {
                     // Each zip entry path goes through SafeFiles.Child with the steam folder as
@@ -450,7 +449,7 @@ public sealed class Runtime : IAsyncDisposable
             // afterwards.
             installation.EnsureSuccess(result, Installed, "설치 실패 · Steam 로그를 확인하세요.");
         }, (attempt, ex) => Log("WARN",
-            $"설치 · 업데이트 실패: {ex.Message} · 3초 후 재시도 {attempt}/3"), ct), ct); }
+            $"설치 · 업데이트 실패: {ex.Message} · 3초 후 재시도 {attempt}/{InstallRetry.MaxRetries}"), ct), ct); }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             Log("INFO", "설치 · 업데이트 취소");
