@@ -53,7 +53,7 @@ public static class InstallRetry
  }
  /// <summary>영구 설정/검증 실패를 제외한 일시적 오류입니다.</summary>
  public static bool IsTransient(Exception error)=>error switch{
-  SteamInstallException scoped=>scoped.Retryable,
+  SteamInstallException steam=>steam.Retryable,
   InvalidDataException or DirectoryNotFoundException or FileNotFoundException=>false,
   HttpRequestException http=>http.StatusCode is not{} status||(int)status is>=500 and<=599 or 408 or 429,
   OperationCanceledException{InnerException:TimeoutException}=>true,
