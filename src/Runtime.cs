@@ -403,12 +403,9 @@ public sealed class Runtime : IAsyncDisposable
             Log("INFO", "업데이트 전 보호 백업 완료");
         }
         var attempts = 0;
-        try { await Task.Run(() => InstallRetry.RunAsync(async token =>
+        try { await Task.Run(() => InstallRetry.RunAsync(async _ =>
         {
             Log("INFO", $"서버 설치 시도 {++attempts}/4");
-            // Each retry gets its own token from InstallRetry, so the rest of the attempt uses it
-            // instead of the outer one.
-            ct = token;
             var steam = Path.Combine(Store.Root, "steamcmd");
             SafeFiles.NoLinks(steam);
             Directory.CreateDirectory(steam);
